@@ -419,6 +419,10 @@ namespace Teldera.OutlookAccessor
                         ReleaseComObject(ref mailItem);
                         ReleaseComObject(ref safeMailItem);
                     }
+                    else
+                    {
+                        ReleaseComObject(ref selectedItem);
+                    }
                 }
             }
             finally
