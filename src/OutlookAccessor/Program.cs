@@ -373,9 +373,7 @@ namespace Teldera.OutlookAccessor
                             SenderEmailAddress = GetAddress(safeMailItem.Sender),
                             ReceivedTime = mailItem.ReceivedTime,
                             RecipientEmailAddresses = GetRecipientEmailAddresses(safeMailItem.Recipients),
-                            Attachments =
-                                new Dictionary<string, string
-                                >()
+                            Attachments = new Dictionary<string, string>()
                         };
 
                         // Set the sender name in the event that the email address cannot be retrieved!
