@@ -440,14 +440,14 @@ namespace Teldera.OutlookAccessor
             MAPIUtils mapi = null;
             MessageItem message = null;
             Redemption.Attachments attachments = null;
-            MailItemInfo email = new MailItemInfo();
+            MailItemInfo email = null;
             try
             {
                 mapi = RedemptionLoader.new_MAPIUtils();
                 message = mapi.GetItemFromMsgFile(path, false);
                 attachments = message.Attachments;
 
-                var emailInfo = new MailItemInfo()
+                email = new MailItemInfo()
                 {
                     Filename = path,
                     Subject = message.Subject ?? string.Empty,
@@ -456,7 +456,6 @@ namespace Teldera.OutlookAccessor
                     RecipientEmailAddresses = GetRecipientEmailAddresses(message.Recipients),
                     Attachments = new Dictionary<string, string>()
                 };
-                email = emailInfo;
 
                 // Set the sender name in the event that the email address cannot be retrieved!
                 if (String.IsNullOrEmpty(email.SenderEmailAddress))
