@@ -362,13 +362,13 @@ namespace Teldera.OutlookAccessor
 
                         // The subject becomes the .msg file name in its own temp folder; an empty
                         // subject yields "noname".
-                        var emlFilePath = GetTempFilePath(GetValidFilename(GetSubject(mailItem) + EMAIL_FILE_EXTENSION));
-                        safeMailItem.SaveAs(emlFilePath,
+                        var msgFilePath = GetTempFilePath(GetValidFilename(GetSubject(mailItem) + EMAIL_FILE_EXTENSION));
+                        safeMailItem.SaveAs(msgFilePath,
                                               Microsoft.Office.Interop.Outlook.OlSaveAsType.olMSGUnicode);
 
                         var emailInfo = new MailItemInfo()
                         {
-                            Filename = emlFilePath,
+                            Filename = msgFilePath,
                             Subject = GetSubject(mailItem),
                             SenderEmailAddress = GetAddress(safeMailItem.Sender),
                             ReceivedTime = mailItem.ReceivedTime,
